@@ -13,7 +13,7 @@ namespace T24DataProvider
         #region Private variables
 
         private bool portOpened = false;
-        private uint CallbackAddress;
+        private IntPtr CallbackAddress;
         private string dllNewLocation = "";
         private ModuleImports library;
         private int timeoutMilliseconds = 5000;
@@ -313,9 +313,7 @@ namespace T24DataProvider
             GCHandle gch = GCHandle.Alloc(deleg);
             IntPtr delp = Marshal.GetFunctionPointerForDelegate(deleg);
 
-            // ToInt32 throws in a 64-bit process when the pointer does not fit, so this path
-            // assumes a 32-bit process.
-            CallbackAddress = (uint)Convert.ToUInt32(delp.ToInt32());
+            CallbackAddress = delp;
 
             library.INIT(ref CallbackAddress);
 
