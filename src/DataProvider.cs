@@ -432,8 +432,8 @@ namespace T24DataProvider
                         }
 
                         // For string and binary types the value is bytes 8 up to the 4-byte
-                        // trailer, read through the default code page.
-                        change = System.Text.Encoding.Default.GetString(callbackBytes);
+                        // trailer, read through ISO-8859-1, one character per byte.
+                        change = System.Text.Encoding.GetEncoding(28591).GetString(callbackBytes);
                         junk = change.Substring(8);
                         junk = junk.Substring(0, junk.Length - 4);
 
@@ -748,7 +748,7 @@ namespace T24DataProvider
 
             length = NewValue.Length + 1;
 
-            data = System.Text.Encoding.Default.GetBytes(Char.ConvertFromUtf32((int)DataType) + NewValue);
+            data = System.Text.Encoding.GetEncoding(28591).GetBytes(Char.ConvertFromUtf32((int)DataType) + NewValue);
 
             int rval = 99;
 
@@ -862,8 +862,8 @@ namespace T24DataProvider
 
         /// <summary>
         /// Data is a run of 4-byte big-endian samples followed by a 2-byte big-endian timestamp.
-        /// For example, 10 characters give 2 samples. Each character must map to one byte in the
-        /// default code page.
+        /// For example, 10 characters give 2 samples. Each character must map to one byte in
+        /// ISO-8859-1 (characters 0 to 255).
         /// </summary>
         public void DecodeSAF(string Data, ref int Timestamp, ref float[] Values)
         {
@@ -872,11 +872,11 @@ namespace T24DataProvider
 
             for (int x = 0; x < numberSamples; x++)
             {
-                byte[] ba0 = System.Text.Encoding.Default.GetBytes(Data.Substring(x * 4, 4));
+                byte[] ba0 = System.Text.Encoding.GetEncoding(28591).GetBytes(Data.Substring(x * 4, 4));
                 Values[x] = BitConverter.ToInt32(Helpers.ReverseArray(ba0, 0, 4), 0);
             }
 
-            byte[] ba1 = System.Text.Encoding.Default.GetBytes(Data.Substring(numberSamples * 4, 2));
+            byte[] ba1 = System.Text.Encoding.GetEncoding(28591).GetBytes(Data.Substring(numberSamples * 4, 2));
             Timestamp = BitConverter.ToUInt16(Helpers.ReverseArray(ba1, 0, 2), 0);
         }
 

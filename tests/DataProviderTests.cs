@@ -187,10 +187,10 @@ namespace T24DataProvider.Tests
                 heardCV = CV;
             };
 
-            provider.WritePacketNumeric(1, 0x1234, 9, 42.5, Data_Type.DT_FLOAT);
+            provider.WritePacketNumeric(1, 0x1234, 9, 100.25, Data_Type.DT_FLOAT);
 
             Assert.Equal(new[] { 1, 0x1234, 9, -61, 100 }, new[] { heardBaseStation, heardDataTag, heardStatus, heardRSSI, heardCV });
-            Assert.Equal(42.5f.ToString(), heard);
+            Assert.Equal(100.25f.ToString(), heard);
             Assert.Equal(heard, provider.ReadPacketEx(0x1234, 5, ref status, ref rssi, ref cv, ref battLow, ref error));
             Assert.Equal(9, status);
             Assert.Equal(-61, rssi);
@@ -274,9 +274,9 @@ namespace T24DataProvider.Tests
             int timestamp = 0;
             float[] values = null;
 
-            provider.DecodeSAF(new string(new char[] { '\0', '\0', '\0', (char)5, '\0', (char)1, (char)2, (char)3, (char)1, (char)2 }), ref timestamp, ref values);
+            provider.DecodeSAF(new string(new char[] { '\0', '\0', '\0', (char)5, (char)0xFF, (char)0xFF, (char)0xFF, (char)0xFE, (char)1, (char)2 }), ref timestamp, ref values);
 
-            Assert.Equal(new float[] { 5, 66051 }, values);
+            Assert.Equal(new float[] { 5, -2 }, values);
             Assert.Equal(258, timestamp);
         }
     }
