@@ -1,5 +1,4 @@
 using System;
-using T24DataProvider;
 
 namespace T24DataProvider.Example
 {
