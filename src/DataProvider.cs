@@ -34,14 +34,14 @@ namespace T24DataProvider
         private double[] gLastStayawake = new double[65536];
         /// <summary>
         /// These hold pending local commands that are answered on the next data packet. A value of
-        /// 65535 means every tag, and 0 means none. Each counter holds the time the request was
+        /// 65535 means every tag, and -1 means none. Each counter holds the time the request was
         /// made, and CheckAndResetFlags clears the request once timeoutMilliseconds has passed.
         /// </summary>
-        private int DoDPSleep;
+        private int DoDPSleep = -1;
         private double DoDPSleepCounter;
         private bool DoDPStayAwake;
         private double DoDPStayAwakeCounter;
-        private int DoDPPause;
+        private int DoDPPause = -1;
         private double DoDPPauseCounter;
 
         #endregion Private variables
@@ -543,12 +543,12 @@ namespace T24DataProvider
         {
             if (GetMilliseconds() > DoDPSleepCounter + timeoutMilliseconds)
             {
-                DoDPSleep = 0;
+                DoDPSleep = -1;
             }
 
             if (GetMilliseconds() > DoDPPauseCounter + timeoutMilliseconds)
             {
-                DoDPPause = 0;
+                DoDPPause = -1;
             }
 
             if (GetMilliseconds() > DoDPStayAwakeCounter + timeoutMilliseconds + 200)
@@ -629,7 +629,7 @@ namespace T24DataProvider
             Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
             //You can specify up to 4 numbered parts for a version.For example, if you specify[assembly: AssemblyVersion("2.0")], when you build with default settings, the version number in the compiled assembly is 2.0.0.0.
-            return v.Major + ((float)v.Minor) / 10;
+            return v.Major + v.Minor / (float)Math.Pow(10, v.Minor.ToString().Length);
         }
 
         public void Terminate()

@@ -250,6 +250,7 @@ namespace T24DataProvider.Tests
         {
             DataProvider provider = OpenProvider();
 
+            provider.WritePacketNumeric(1, 0, 0, 1, Data_Type.DT_UINT8);
             provider.SleepByDataTag(5);
             provider.PauseByDataTag(6);
             provider.WritePacketNumeric(1, 5, 0, 1, Data_Type.DT_UINT8);
@@ -260,7 +261,8 @@ namespace T24DataProvider.Tests
             provider.BroadcastSleep();
             provider.WritePacketNumeric(1, 8, 0, 1, Data_Type.DT_UINT8);
 
-            Assert.Equal("WRITEPACKET 01 03 00 05 00 01 01\nWRITEPACKET 01 03 00 05 00 FF 01\n"
+            Assert.Equal("WRITEPACKET 01 03 00 00 00 01 01\n"
+                + "WRITEPACKET 01 03 00 05 00 01 01\nWRITEPACKET 01 03 00 05 00 FF 01\n"
                 + "WRITEPACKET 01 03 00 06 00 01 01\nWRITEPACKET 01 03 00 06 00 FF 02\n"
                 + "WRITEPACKET 01 03 00 07 00 01 01\nWRITEPACKET 01 03 FF FF 00 FF 03\n"
                 + "WRITEPACKET 01 03 00 07 00 01 01\n"
