@@ -55,10 +55,10 @@ namespace T24DataProvider
         {
             string dllLocation86 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.SystemX86) + "\\T24drv.dll";
             string dllLocationPublish = AppDomain.CurrentDomain.BaseDirectory + "T24drv.dll";
-            bool dllPath86 = File.Exists(dllLocation86);
-            bool dllPathPublish = File.Exists(dllLocationPublish);
+            bool dllExists86 = File.Exists(dllLocation86);
+            bool dllExistsPublish = File.Exists(dllLocationPublish);
 
-            if (!dllPathPublish && !dllPath86)
+            if (!dllExistsPublish && !dllExists86)
             {
                 throw new FileNotFoundException("The required driver file T24drv.dll not found");
             }
@@ -70,7 +70,7 @@ namespace T24DataProvider
             //Clean up
             Helpers.DeleteAllTemporary(Path.GetTempPath(), "T196234");
 
-            File.Copy(dllPathPublish ? dllLocationPublish : dllLocation86, dllNewLocation, true);
+            File.Copy(dllExistsPublish ? dllLocationPublish : dllLocation86, dllNewLocation, true);
 
             library = new ModuleImports(dllNewLocation);
         }
@@ -390,8 +390,8 @@ namespace T24DataProvider
             {
                 int lDataTag;
                 int ndat = callbackBytes.Length;
-                string change = "";
-                string junk = "";
+                string packetText = "";
+                string valueText = "";
                 Int16 lRSSI = 0;
                 Int16 lCV = 0;
                 byte flags = 0;
@@ -433,9 +433,9 @@ namespace T24DataProvider
 
                         // For string and binary types the value is bytes 8 up to the 4-byte
                         // trailer, read through ISO-8859-1, one character per byte.
-                        change = System.Text.Encoding.GetEncoding(28591).GetString(callbackBytes);
-                        junk = change.Substring(8);
-                        junk = junk.Substring(0, junk.Length - 4);
+                        packetText = System.Text.Encoding.GetEncoding(28591).GetString(callbackBytes);
+                        valueText = packetText.Substring(8);
+                        valueText = valueText.Substring(0, valueText.Length - 4);
 
                         switch (callbackBytes[7] & 0x0F)
                         {
@@ -475,7 +475,7 @@ namespace T24DataProvider
                                 break;
                             case 0x05:
                             case 0x06:
-                                Response = junk;
+                                Response = valueText;
                                 break;
                             default:
                                 // An unknown value type rejects the packet. The base station for
@@ -486,8 +486,8 @@ namespace T24DataProvider
                         gValues[lDataTag] = Response;
                         gStatus[lDataTag] = callbackBytes[6];
 
-                        int xi = change.Length - 4;
-                        int xj = change.Length - 3;
+                        int xi = packetText.Length - 4;
+                        int xj = packetText.Length - 3;
                         lRSSI = callbackBytes[xi];
 
                         // Treats the byte as two's complement, so 0xF0 (240) becomes -16, and then
@@ -872,12 +872,12 @@ namespace T24DataProvider
 
             for (int x = 0; x < numberSamples; x++)
             {
-                byte[] ba0 = System.Text.Encoding.GetEncoding(28591).GetBytes(Data.Substring(x * 4, 4));
-                Values[x] = BitConverter.ToInt32(Helpers.ReverseArray(ba0, 0, 4), 0);
+                byte[] sampleBytes = System.Text.Encoding.GetEncoding(28591).GetBytes(Data.Substring(x * 4, 4));
+                Values[x] = BitConverter.ToInt32(Helpers.ReverseArray(sampleBytes, 0, 4), 0);
             }
 
-            byte[] ba1 = System.Text.Encoding.GetEncoding(28591).GetBytes(Data.Substring(numberSamples * 4, 2));
-            Timestamp = BitConverter.ToUInt16(Helpers.ReverseArray(ba1, 0, 2), 0);
+            byte[] timestampBytes = System.Text.Encoding.GetEncoding(28591).GetBytes(Data.Substring(numberSamples * 4, 2));
+            Timestamp = BitConverter.ToUInt16(Helpers.ReverseArray(timestampBytes, 0, 2), 0);
         }
 
         public Int16 WriteGroupKey(byte BaseStation, string GroupKey)
