@@ -184,14 +184,12 @@ namespace T24DataProvider
 
         public Response_Type RemoteWrite(byte BaseStation, int ID, byte Command, string NewValue)
         {
-            Byte[] Data = new byte[128];
-
             UInt32 NodeID = (UInt32)ID;
 
             // The payload is a type byte 0x05 (string), then the ASCII text, then a terminating
             // zero. That is why the byte count is the text length plus 2, so "AB" is sent as 4
             // bytes.
-            Data = System.Text.Encoding.ASCII.GetBytes(Char.ConvertFromUtf32(0x05) + NewValue + Char.ConvertFromUtf32(0x00));
+            Byte[] Data = System.Text.Encoding.ASCII.GetBytes(Char.ConvertFromUtf32(0x05) + NewValue + Char.ConvertFromUtf32(0x00));
 
             UInt32 dataByteCount = (UInt32)(NewValue.Length + 2);
 
@@ -200,9 +198,7 @@ namespace T24DataProvider
             UInt32 busyRetryAttempt = 0;
 
             // 100 is treated as a driver internal error and never converted to Response_Type.
-            int sendResult = 100;
-
-            sendResult = library.WRITEREMOTE(BaseStation, NodeID, Command, ref Data, dataByteCount, ref forceNoEncrypt, ref flags, ref busyRetryAttempt);
+            int sendResult = library.WRITEREMOTE(BaseStation, NodeID, Command, ref Data, dataByteCount, ref forceNoEncrypt, ref flags, ref busyRetryAttempt);
 
             if (sendResult == 100)
             {
@@ -249,11 +245,8 @@ namespace T24DataProvider
             string retVal = "";
             int dataType = 0;
 
-            retVal = "";
-
             if (Length == 0)
             {
-                retVal = "";
                 return retVal;
             }
 
@@ -310,14 +303,12 @@ namespace T24DataProvider
             CallBack deleg = new CallBack(PacketReceived);
             // The GCHandle keeps the delegate from being garbage collected while native code holds
             // its pointer. The handle is never freed.
-            GCHandle gch = GCHandle.Alloc(deleg);
-            IntPtr delp = Marshal.GetFunctionPointerForDelegate(deleg);
-
-            CallbackAddress = delp;
+            GCHandle.Alloc(deleg);
+            CallbackAddress = Marshal.GetFunctionPointerForDelegate(deleg);
 
             library.INIT(ref CallbackAddress);
 
-            Int16 result = 99;
+            Int16 result;
 
             if (Port == 0)
             {
@@ -346,7 +337,7 @@ namespace T24DataProvider
 
             Marshal.Copy(Data, Bytes, 0, _byteCount);
 
-            PacketRxRec re = new PacketRxRec();
+            PacketRxRec re;
 
             Helpers.DebugConsole("Packet Received - length: " + Bytes.Length);
             // The event is raised only when the packet was accepted as a data packet.
@@ -363,15 +354,15 @@ namespace T24DataProvider
 
         internal class PacketRxRec
         {
-            internal byte BaseStation = new byte();
-            internal int DataTag = new int();
+            internal byte BaseStation;
+            internal int DataTag;
 
             internal string ValStr;
-            internal byte Status = new byte();
-            internal Int16 RSSI = new Int16();
-            internal Int16 CV = new Int16();
-            internal bool LowBatt = new bool();
-            internal bool Err = new bool();
+            internal byte Status;
+            internal Int16 RSSI;
+            internal Int16 CV;
+            internal bool LowBatt;
+            internal bool Err;
         }
 
         /// <summary>
@@ -486,9 +477,7 @@ namespace T24DataProvider
                         gValues[lDataTag] = Response;
                         gStatus[lDataTag] = callbackBytes[6];
 
-                        int xi = packetText.Length - 4;
-                        int xj = packetText.Length - 3;
-                        lRSSI = callbackBytes[xi];
+                        lRSSI = callbackBytes[packetText.Length - 4];
 
                         // Treats the byte as two's complement, so 0xF0 (240) becomes -16, and then
                         // applies a -45 offset, giving -61.
@@ -500,7 +489,7 @@ namespace T24DataProvider
                         lRSSI -= 45;
                         gRSSI[lDataTag] = lRSSI;
                         // Only the low 7 bits of the CV byte are kept.
-                        lCV = (Int16)(callbackBytes[xj] & 0x7F);
+                        lCV = (Int16)(callbackBytes[packetText.Length - 3] & 0x7F);
                         gCV[lDataTag] = lCV;
                         flags = callbackBytes[3];
                         gBattLow[lDataTag] = (flags & 0x40) == 0x40;
@@ -512,8 +501,8 @@ namespace T24DataProvider
                         ReturnRecord.ValStr = gValues[lDataTag];
                         ReturnRecord.CV = gCV[lDataTag];
                         ReturnRecord.DataTag = lDataTag;
-                        ReturnRecord.Err = Convert.ToBoolean(gError[lDataTag]);
-                        ReturnRecord.LowBatt = Convert.ToBoolean(gBattLow[lDataTag]);
+                        ReturnRecord.Err = gError[lDataTag];
+                        ReturnRecord.LowBatt = gBattLow[lDataTag];
                         ReturnRecord.Status = gStatus[lDataTag];
                         ReturnRecord.RSSI = gRSSI[lDataTag];
                     }
