@@ -189,7 +189,7 @@ namespace T24DataProvider
             // The payload is a type byte 0x05 (string), then the ASCII text, then a terminating
             // zero. That is why the byte count is the text length plus 2, so "AB" is sent as 4
             // bytes.
-            Byte[] Data = System.Text.Encoding.ASCII.GetBytes(Char.ConvertFromUtf32(0x05) + NewValue + Char.ConvertFromUtf32(0x00));
+            Byte[] Data = System.Text.Encoding.ASCII.GetBytes(Char.ConvertFromUtf32((int)Data_Type.DT_STRING) + NewValue + Char.ConvertFromUtf32(0x00));
 
             UInt32 dataByteCount = (UInt32)(NewValue.Length + 2);
 
@@ -252,30 +252,30 @@ namespace T24DataProvider
 
             dataType = ByteArray[0] & 0x0F;
 
-            switch (dataType)
+            switch ((Data_Type)dataType)
             {
-                case 0x01:
+                case Data_Type.DT_UINT8:
                     //byte
                     Response = ByteArray[1].ToString();
                     break;
-                case 0x02:
+                case Data_Type.DT_UINT16:
                     //16-bit unsigned integer
                     Response = BitConverter.ToUInt16(Helpers.ReverseArray(ByteArray, 1, Length - 1), 0).ToString();
                     break;
-                case 0x03:
+                case Data_Type.DT_INT32:
                     //32-bit signed integer
                     Response = BitConverter.ToInt32(Helpers.ReverseArray(ByteArray, 1, Length - 1), 0).ToString();
                     break;
-                case 0x04:
+                case Data_Type.DT_FLOAT:
                     //ieee float
                     Response = BitConverter.ToSingle(Helpers.ReverseArray(ByteArray, 1, Length - 1), 0).ToString();
                     break;
-                case 0x05:
+                case Data_Type.DT_STRING:
                     //string
                     int x = Array.IndexOf(ByteArray, (byte)0);
                     Response = System.Text.Encoding.ASCII.GetString(ByteArray, 1, x - 1);
                     break;
-                case 0x06:
+                case Data_Type.DT_BINARY:
                     //binary
                     Response = BitConverter.ToString(ByteArray, 1, Length - 1).Replace("-", "");
                     break;
@@ -428,12 +428,12 @@ namespace T24DataProvider
                         valueText = packetText.Substring(8);
                         valueText = valueText.Substring(0, valueText.Length - 4);
 
-                        switch (callbackBytes[7] & 0x0F)
+                        switch ((Data_Type)(callbackBytes[7] & 0x0F))
                         {
-                            case 0x00:
+                            case Data_Type.DT_NONE:
                                 Response = "";
                                 break;
-                            case 0x01:
+                            case Data_Type.DT_UINT8:
                                 // Each numeric type is taken only at its exact packet length: 8
                                 // header bytes plus the value plus 4 trailer bytes, so 13 for a
                                 // byte. Any other length leaves the value empty but the packet is
@@ -443,29 +443,29 @@ namespace T24DataProvider
                                     Response = callbackBytes[8].ToString();
                                 }
                                 break;
-                            case 0x02:
+                            case Data_Type.DT_UINT16:
                                 if (ndat == 14)
                                 {
                                     UInt16 tmp = BitConverter.ToUInt16(Helpers.ReverseArray(callbackBytes, 8, 2), 0);
                                     Response = tmp.ToString();
                                 }
                                 break;
-                            case 0x03:
+                            case Data_Type.DT_INT32:
                                 if (ndat == 16)
                                 {
                                     Int32 tmp = BitConverter.ToInt32(Helpers.ReverseArray(callbackBytes, 8, 4), 0);
                                     Response = tmp.ToString();
                                 }
                                 break;
-                            case 0x04:
+                            case Data_Type.DT_FLOAT:
                                 if (ndat == 16)
                                 {
                                     float tmp = BitConverter.ToSingle(Helpers.ReverseArray(callbackBytes, 8, 4), 0);
                                     Response = tmp.ToString();
                                 }
                                 break;
-                            case 0x05:
-                            case 0x06:
+                            case Data_Type.DT_STRING:
+                            case Data_Type.DT_BINARY:
                                 Response = valueText;
                                 break;
                             default:
