@@ -402,7 +402,7 @@ namespace T24DataProvider
                     // with an empty record.
                     if (callbackBytes[2] < 255)
                     {
-                        //X Handle the local pop capture....
+                        // Answer a pending sleep, pause or stay-awake request.
                         if (lDataTag == DoDPSleep || DoDPSleep == 65535)
                         {
                             WritePacketNumeric(gBaseStation[lDataTag], lDataTag, 0, 1, Data_Type.DT_INTERFACE);
